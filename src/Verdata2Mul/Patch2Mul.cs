@@ -358,7 +358,7 @@ namespace PriveTra.SDK.Patch
 						if (HTable[string.Format("{0} ~ {1}", 30, i)] != null) 
 						{
 							Entry5D e = (Entry5D)HTable[string.Format("{0} ~ {1}", 30, i)];
-							if (i < 512) stream.Seek(i * e.Length, SeekOrigin.Begin); else stream.Seek(428032 + i * e.Length, SeekOrigin.Begin);
+							if (i < 512) stream.Seek(i * e.Length, SeekOrigin.Begin); else stream.Seek(428032 + (i - 512) * e.Length, SeekOrigin.Begin);
 							patch.BaseStream.Seek(e.Lookup, SeekOrigin.Begin);
 							
 							stream.Write(patch.ReadBytes(e.Length));

@@ -97,8 +97,8 @@ namespace Verdata2Mul.Tests
 			Write("map0.mul", map);
 			Write("tiledata.mul", tiledata);
 			byte[] body = Ints(0x11223344).Concat(Enumerable.Range(1, 8).SelectMany(j => Fill(88, (char)j).Concat(Fill(64, 'x')))).ToArray();
-			object[] entries = { "a\0b\0c\0", 3, 32, 1, 0, body.Length, body, 0x40, 2, 0, 196, Fill(196, 'M'),
-				30, 1, 0, 836, Fill(836, 'L') };
+			object[] entries = { "a\0b\0c\0", 4, 32, 1, 0, body.Length, body, 0x40, 2, 0, 196, Fill(196, 'M'),
+				30, 1, 0, 836, Fill(836, 'L'), 30, 513, 0, 1188, Fill(1188, 'S') };
 
 			Write("magic.muo", new object[] { 0x504F554E, 1 }.Concat(entries).ToArray());
 			Write("version.muo", new object[] { 0x504F554D, 2 }.Concat(entries).ToArray());
@@ -114,6 +114,7 @@ namespace Verdata2Mul.Tests
 			for (int j = 1; j <= 8; j++) Fill(88, (char)j).CopyTo(hues, 712 + (j - 1) * 88);
 			Fill(196, 'M').CopyTo(map, 2 * 196);
 			Fill(836, 'L').CopyTo(tiledata, 836);
+			Fill(1188, 'S').CopyTo(tiledata, 512 * 836 + 1188);
 			Assert.Equal(hues, Read("hues.mul"));
 			Assert.Equal(map, Read("map0.mul"));
 			Assert.Equal(tiledata, Read("tiledata.mul"));
