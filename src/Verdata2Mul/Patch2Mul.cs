@@ -270,7 +270,7 @@ namespace PriveTra.SDK.Patch
 			}
 			catch (FileNotFoundException)
 			{
-				Console.WriteLine("Patch" + " " + file + " " + ":" + " " + "Mul Not Found");
+				Console.WriteLine("Patch " + file + " : Mul Not Found");
 			}
 			catch (Exception e)
 			{
@@ -307,7 +307,7 @@ namespace PriveTra.SDK.Patch
 			}
 			catch (FileNotFoundException)
 			{
-				Console.WriteLine("Patch 32" + " " + ":" + " " + "Mul Not Found");
+				Console.WriteLine("Patch 32 : Mul Not Found");
 			}
 			catch (Exception e)
 			{
@@ -339,7 +339,7 @@ namespace PriveTra.SDK.Patch
             }
             catch (FileNotFoundException)
             {
-                Console.WriteLine("Patch 0" + " " + ":" + " " + "Mul Not Found");
+                Console.WriteLine("Patch 0 : Mul Not Found");
             }
             catch (Exception e)
             {
@@ -371,7 +371,7 @@ namespace PriveTra.SDK.Patch
             }
             catch (FileNotFoundException)
             {
-                Console.WriteLine("Patch 30" + " " + ":" + " " + "Mul Not Found");
+                Console.WriteLine("Patch 30 : Mul Not Found");
             }
             catch (Exception e)
             {
