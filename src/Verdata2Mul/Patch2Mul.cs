@@ -67,22 +67,22 @@ namespace PriveTra.SDK.Patch
 
 					for (int i = 0; i < PatchedFile.Count; i++)
 					{
-						int file2 = (int)PatchedFile[i];
+						int fileId = (int)PatchedFile[i];
 						
-						if (file2 == 2 || file2 == 4 || file2 == 6 || file2 == 8 || 
-							file2 == 10 || file2 == 12 || file2 == 14 || file2 == 16) 
+						if (fileId == 2 || fileId == 4 || fileId == 6 || fileId == 8 || 
+							fileId == 10 || fileId == 12 || fileId == 14 || fileId == 16) 
 						{ 
-							PatchStandart(PatchedBlocks, Patch, file2); 
+							PatchStandart(PatchedBlocks, Patch, fileId); 
 						}
-						if (file2 == 32)
+						if (fileId == 32)
 						{ 
 							PatchHues(PatchedBlocks, Patch);
 						}
-						if (file2 == 0)
+						if (fileId == 0)
 						{
 							PatchMap(PatchedBlocks, Patch);
 						}
-						if (file2 == 30)
+						if (fileId == 30)
 						{
 							PatchTiledata(PatchedBlocks, Patch);
 						}
@@ -130,22 +130,22 @@ namespace PriveTra.SDK.Patch
 
 					for (int i = 0; i < PatchedFile.Count; i++)
 					{
-                        int file2 = (int)PatchedFile[i];
+                        int fileId = (int)PatchedFile[i];
 						
-						if (file2 == 2 || file2 == 4 || file2 == 6 || file2 == 8 || 
-							file2 == 10 || file2 == 12 || file2 == 14 || file2 == 16) 
+						if (fileId == 2 || fileId == 4 || fileId == 6 || fileId == 8 || 
+							fileId == 10 || fileId == 12 || fileId == 14 || fileId == 16) 
 						{ 
-							PatchStandart(PatchedBlocks, Patch, file2); 
+							PatchStandart(PatchedBlocks, Patch, fileId); 
 						}
-						if (file2 == 32)
+						if (fileId == 32)
 						{ 
 							PatchHues(PatchedBlocks, Patch);
 						}
-						if (file2 == 0)
+						if (fileId == 0)
 						{
 							PatchMap(PatchedBlocks, Patch);
 						}
-						if (file2 == 30)
+						if (fileId == 30)
 						{
 							PatchTiledata(PatchedBlocks, Patch);
 						}
@@ -199,22 +199,22 @@ namespace PriveTra.SDK.Patch
 
 					for (int i = 0; i < PatchedFile.Count; i++)
 					{
-                        int file2 = (int)PatchedFile[i];
+                        int fileId = (int)PatchedFile[i];
 						
-						if (file2 == 2 || file2 == 4 || file2 == 6 || file2 == 8 || 
-							file2 == 10 || file2 == 12 || file2 == 14 || file2 == 16) 
+						if (fileId == 2 || fileId == 4 || fileId == 6 || fileId == 8 || 
+							fileId == 10 || fileId == 12 || fileId == 14 || fileId == 16) 
 						{ 
-							PatchStandart(PatchedBlocks, Patch, file2); 
+							PatchStandart(PatchedBlocks, Patch, fileId); 
 						}
-						if (file2 == 32)
+						if (fileId == 32)
 						{ 
 							PatchHues(PatchedBlocks, Patch);
 						}
-						if (file2 == 0)
+						if (fileId == 0)
 						{
 							PatchMap(PatchedBlocks, Patch);
 						}
-						if (file2 == 30)
+						if (fileId == 30)
 						{
 							PatchTiledata(PatchedBlocks, Patch);
 						}
